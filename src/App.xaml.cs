@@ -4,12 +4,15 @@ namespace PrireNex;
 
 public partial class App
 {
+    // Held until exit, so no second copy starts while the main window is open either.
+    private UpdaterInstanceLock? _instanceLock;
+
     protected override void OnStartup(StartupEventArgs e)
     {
         // Taken first, so helper modes and self-update never start while another copy from this
         // folder holds it.
-        using var instanceLock = UpdaterInstanceLock.TryAcquire();
-        if (instanceLock is null)
+        _instanceLock = UpdaterInstanceLock.TryAcquire();
+        if (_instanceLock is null)
         {
             Shutdown();
             return;
@@ -47,5 +50,11 @@ public partial class App
 
         MainWindow window = new();
         window.Show();
+    }
+
+    protected override void OnExit(ExitEventArgs e)
+    {
+        _instanceLock?.Dispose();
+        base.OnExit(e);
     }
 }

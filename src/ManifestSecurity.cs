@@ -229,7 +229,7 @@ internal static class ManifestSecurity
     /// " becomes "data/maps/a.pak": backslashes become '/', the leading '/' is removed and empty
     /// segments are dropped.
     /// </summary>
-    private static string NormalizeManifestPathForSigning(string path)
+    internal static string NormalizeManifestPathForSigning(string path)
     {
         var normalized = (path ?? string.Empty)
             .Replace('\\', '/')
