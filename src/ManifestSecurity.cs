@@ -32,20 +32,20 @@ internal static class ManifestSecurity
         -----END PUBLIC KEY-----
         """;
 
-    public static void RequireTrustedManifestUri(System.Uri uri)
+    public static void RequireTrustedManifestUri(Uri uri)
     {
         RequireTrustedHttpsUri(uri, "manifest");
     }
 
-    public static void RequireTrustedDownloadUri(System.Uri uri)
+    public static void RequireTrustedDownloadUri(Uri uri)
     {
         RequireTrustedHttpsUri(uri, "patch file");
     }
 
-    private static void RequireTrustedHttpsUri(System.Uri uri, string label)
+    private static void RequireTrustedHttpsUri(Uri uri, string label)
     {
         // Uri.Scheme and Uri.Host throw on a relative Uri, so IsAbsoluteUri must be checked first.
-        if (!uri.IsAbsoluteUri || !string.Equals(uri.Scheme, System.Uri.UriSchemeHttps, System.StringComparison.OrdinalIgnoreCase))
+        if (!uri.IsAbsoluteUri || !string.Equals(uri.Scheme, Uri.UriSchemeHttps, StringComparison.OrdinalIgnoreCase))
         {
             throw new InvalidDataException($"Untrusted {label} URL. Production updater requires HTTPS.");
         }
@@ -151,7 +151,7 @@ internal static class ManifestSecurity
 
         // The algorithm name is also part of the signed text, so it cannot be changed without
         // breaking the signature.
-        if (!string.Equals(signatureAlgorithm, SignatureAlgorithm, System.StringComparison.Ordinal))
+        if (!string.Equals(signatureAlgorithm, SignatureAlgorithm, StringComparison.Ordinal))
         {
             throw new InvalidDataException("Updater release manifest signature algorithm is invalid.");
         }
@@ -184,7 +184,7 @@ internal static class ManifestSecurity
     {
         // The comparison is exact and case-sensitive, matching the constant and the PSS/SHA-256
         // parameters used below.
-        if (!string.Equals(algorithm, SignatureAlgorithm, System.StringComparison.Ordinal))
+        if (!string.Equals(algorithm, SignatureAlgorithm, StringComparison.Ordinal))
         {
             throw new InvalidDataException(errorMessage);
         }
@@ -199,9 +199,9 @@ internal static class ManifestSecurity
         {
             // A malformed Base64 signature is reported with the same error type and message as a
             // failed verification.
-            signature = System.Convert.FromBase64String(signatureBase64);
+            signature = Convert.FromBase64String(signatureBase64);
         }
-        catch (System.FormatException ex)
+        catch (FormatException ex)
         {
             throw new InvalidDataException(errorMessage, ex);
         }
@@ -241,7 +241,7 @@ internal static class ManifestSecurity
             throw new InvalidDataException("Manifest contains an empty path.");
         }
 
-        var parts = normalized.Split('/', System.StringSplitOptions.RemoveEmptyEntries);
+        var parts = normalized.Split('/', StringSplitOptions.RemoveEmptyEntries);
         // Only a whole ".." segment is rejected. Names such as "a..b" pass.
         if (parts.Any(part => part == ".."))
         {
@@ -294,7 +294,7 @@ internal static class ManifestSecurity
         }
     }
 
-    private static System.Uri ParseUpdaterUri(string value, string fieldName)
+    private static Uri ParseUpdaterUri(string value, string fieldName)
     {
         if (!Uri.TryCreate(value, UriKind.Absolute, out var uri))
         {
