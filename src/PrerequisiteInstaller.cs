@@ -30,14 +30,14 @@ internal static class PrerequisiteInstaller
         var windowsDir = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
         // On 64-bit Windows, 32-bit system DLLs live in SysWOW64 and System32 holds the native
         // ones, so the x86 check must look in SysWOW64.
-        var system32Dir = Environment.Is64BitOperatingSystem
+        var x86SystemDir = Environment.Is64BitOperatingSystem
             ? Path.Combine(windowsDir, "SysWOW64")
             : Path.Combine(windowsDir, "System32");
         // If the Windows folder cannot be resolved, the path stays empty and the probe reports the
         // runtime as missing.
         var requiredRuntime = string.IsNullOrWhiteSpace(windowsDir)
             ? string.Empty
-            : Path.Combine(system32Dir, "VCRUNTIME140_1.dll");
+            : Path.Combine(x86SystemDir, "VCRUNTIME140_1.dll");
         var nativeRuntime = string.IsNullOrWhiteSpace(windowsDir)
             ? string.Empty
             : Path.Combine(windowsDir, "System32", "VCRUNTIME140_1.dll");
@@ -169,9 +169,8 @@ internal static class PrerequisiteInstaller
             await source.CopyToAsync(target, cancellationToken);
         }
 
-        var downloadInfo = new FileInfo(tempPath);
         // Anything under 1 MiB (1,048,576 bytes) is rejected before the signature check runs.
-        if (downloadInfo.Length < 1024 * 1024)
+        if (new FileInfo(tempPath).Length < 1024 * 1024)
         {
             TryDeleteFile(tempPath);
             throw new InvalidDataException("Downloaded Microsoft Visual C++ Runtime installer is too small.");

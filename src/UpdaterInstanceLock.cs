@@ -19,11 +19,11 @@ internal sealed class UpdaterInstanceLock : IDisposable
     {
         // Full path, trimmed and upper-cased, so differences in case or trailing separators still
         // map to one mutex.
-        var appDirectory = Path.GetFullPath(Environment.ProcessPath ?? AppContext.BaseDirectory)
+        var appPath = Path.GetFullPath(Environment.ProcessPath ?? AppContext.BaseDirectory)
             .TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar)
             .ToUpperInvariant();
         // Hashing gives a short name free of path separators, and 24 hex characters keep 96 bits.
-        var hash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(appDirectory)))[..24];
+        var hash = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(appPath)))[..24];
         var mutex = new Mutex(false, "Local\\PrireNex-" + hash);
         try
         {
