@@ -48,8 +48,7 @@ public partial class App
             return;
         }
 
-        MainWindow window = new();
-        window.Show();
+        new MainWindow().Show();
     }
 
     protected override void OnExit(ExitEventArgs e)
